@@ -458,14 +458,15 @@ namespace DirectshowBroadcasterNamespace
                 binding.ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
                 binding.MaxReceivedMessageSize = 10000000;
 
+                System.ServiceModel.Channels.Binding meshbinding = MeshRelay.MeshRelayBinding.Create(binding, meshPassword + networkpwd);
                 host = new ServiceHost(this);
                 host.AddServiceEndpoint(typeof(IMeeting),
-                    binding, uri);
+                    meshbinding, uri);
                 host.Credentials.Peer.MeshPassword = meshPassword + networkpwd;
                 host.Open();
 
                 channelFactory = new ChannelFactory<IMeetingClient>(
-                    binding, new EndpointAddress(uri));
+                    meshbinding, new EndpointAddress(uri));
                 channelFactory.Credentials.Peer.MeshPassword = meshPassword + networkpwd;
                 channel = channelFactory.CreateChannel();
             }
