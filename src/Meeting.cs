@@ -357,6 +357,7 @@ namespace DirectshowBroadcasterNamespace
         public string networkpwd = "";
         private Object filereceiverlock = new Object();
         private Object filesenderlock = new Object();
+        private System.Threading.Tasks.Task filereceiverqueue = System.Threading.Tasks.Task.FromResult(0);
         int transferchunksize = 10000;
         Hashtable fileidfilestream = new Hashtable();
         Hashtable fileidfilename = new Hashtable();
@@ -677,8 +678,7 @@ namespace DirectshowBroadcasterNamespace
         public void SendFileData(string userid, string fileid, byte[] data)
         {
             FileSenderObject o = new FileSenderObject(userid, fileid, data);
-            Thread t = new Thread(ThreadedSendFileData);
-            t.Start(o);
+            filereceiverqueue = filereceiverqueue.ContinueWith(t => ThreadedSendFileData(o));
         }
 
         public void ThreadedSendFileData(Object o)
@@ -703,8 +703,7 @@ namespace DirectshowBroadcasterNamespace
         public void EndFile(string userid, string fileid)
         {
             FileSenderObject o = new FileSenderObject(userid, fileid, null);
-            Thread t = new Thread(ThreadedEndFile);
-            t.Start(o);
+            filereceiverqueue = filereceiverqueue.ContinueWith(t => ThreadedEndFile(o));
         }
 
         public void ThreadedEndFile(Object o)
@@ -741,8 +740,7 @@ namespace DirectshowBroadcasterNamespace
         public void StartFile(string userid, string fileid, string filename)
         {
             StartFileObject o = new StartFileObject(userid, fileid, filename);
-            Thread t = new Thread(ThreadedStartFile);
-            t.Start(o);
+            filereceiverqueue = filereceiverqueue.ContinueWith(t => ThreadedStartFile(o));
         }
 
         public void ThreadedStartFile(Object o)
