@@ -60,7 +60,7 @@ namespace DirectshowBroadcasterNamespace
         public void PlayVideo(byte[] data)
         {
             Image old = pictureBox1.Image;
-            pictureBox1.Image = Image.FromStream(new MemoryStream(data));
+            pictureBox1.Image = new Bitmap(Image.FromStream(new MemoryStream(data)));
             if (old != null) old.Dispose();
         }
 
