@@ -755,7 +755,7 @@ namespace DirectshowBroadcasterNamespace
                 {
                     saveFileDialog1.Title = "Where do you want to save the file sent by " + sender;
                     saveFileDialog1.FileName = filename;
-                    if (saveFileDialog1.ShowDialog() != DialogResult.OK)
+                    if ((DialogResult)Invoke(new Func<DialogResult>(saveFileDialog1.ShowDialog)) != DialogResult.OK)
                     {
                         channel.SendText(userid, "I refused to accept the transferred file named " + System.IO.Path.GetFileName(filename));
                         return;
@@ -799,7 +799,7 @@ namespace DirectshowBroadcasterNamespace
         {
             openFileDialog1 = new OpenFileDialog();
             openFileDialog1.Title = "Select the file to send";
-            if (openFileDialog1.ShowDialog() != DialogResult.OK) return;
+            if ((DialogResult)Invoke(new Func<DialogResult>(openFileDialog1.ShowDialog)) != DialogResult.OK) return;
             string filename = openFileDialog1.FileName;
             channel.SendText(userid, "I'm sending a file named " + System.IO.Path.GetFileName(filename));
             Guid fileid = Guid.NewGuid();

@@ -37,20 +37,34 @@ public class MeetingTests
         ui.Invoke(test);
     }
 
+    /// <summary>
+    /// Answer the first dialog that which picks, from its own modal loop.
+    /// </summary>
+    static void When(Func<Form, bool> which, Action<Form> answer, int wait = 20)
+    {
+        new Thread(() =>
+        {
+            Form f = null;
+            while (f == null)
+            {
+                Thread.Sleep(wait);
+                try { f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && which(x)); }
+                catch (InvalidOperationException) { }
+            }
+            f.BeginInvoke(answer, f);
+        }) { IsBackground = true }.Start();
+    }
+
     static Meeting Join(string user, string network, string password)
     {
-        System.Windows.Forms.Timer fill = new System.Windows.Forms.Timer { Interval = 20 };
-        fill.Tick += (s, e) =>
+        When(f => f is StartMeeting, f =>
         {
-            StartMeeting dlg = Application.OpenForms.OfType<StartMeeting>().FirstOrDefault();
-            if (dlg == null) return;
-            fill.Stop();
+            StartMeeting dlg = (StartMeeting)f;
             dlg.networkid.Text = network;
             dlg.networkpwd.Text = password;
             dlg.userid.Text = user;
             dlg.DialogResult = DialogResult.OK;
-        };
-        fill.Start();
+        });
         Meeting m = new Meeting("");
         m.Show();
         return m;
@@ -95,20 +109,15 @@ public class MeetingTests
     }
 
     /// <summary>
-    /// Answer a file dialog shown on another thread: pick file, or cancel when null.
+    /// Answer a file dialog when it opens: pick file, or cancel when null.
     /// </summary>
-    static void Answer(string title, string file)
+    static void Answer(string title, string file, int wait = 20)
     {
-        Form f = Window(x => x.Text.StartsWith(title));
-        f.Invoke((Action)(() =>
+        When(x => x.Text.StartsWith(title), f =>
         {
-            if (file == null) f.CancelButton.PerformClick();
-            else
-            {
-                All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
-                f.AcceptButton.PerformClick();
-            }
-        }));
+            if (file != null) All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+            (file == null ? f.CancelButton : f.AcceptButton).PerformClick();
+        }, wait);
     }
 
     [Fact]
@@ -172,17 +181,16 @@ public class MeetingTests
             new Random(1).NextBytes(data);
             File.WriteAllBytes(sent, data);
 
-            Menu(alice, "sendFileToolStripMenuItem");
             Answer("Select the file to send", sent);
-            WaitFor(() => false, 1);
-            Answer("Where do you want to save the file sent by alice", saved);
+            Answer("Where do you want to save the file sent by alice", saved, 1000);
+            Menu(alice, "sendFileToolStripMenuItem");
             Form finished = Window(x => x.GetType().Name == "MessageBoxForm");
             finished.Invoke((Action)finished.Close);
             Assert.Equal(data, File.ReadAllBytes(saved));
 
-            Menu(alice, "sendFileToolStripMenuItem");
             Answer("Select the file to send", sent);
             Answer("Where do you want to save the file sent by alice", null);
+            Menu(alice, "sendFileToolStripMenuItem");
             Assert.True(WaitFor(() => History(alice).Contains("bob: I refused to accept the transferred file named " + Path.GetFileName(sent))));
         });
     }
