@@ -53,16 +53,16 @@ namespace MeshRelay
             NetworkStream stream = ((TcpClient)o).GetStream();
             BinaryReader reader = new BinaryReader(stream);
             BinaryWriter writer = new BinaryWriter(stream);
-            string hello = Encoding.UTF8.GetString(ReadFrame(reader));
-            string mesh = hello.Substring(1);
-            List<BinaryWriter> members;
-            lock (listeners)
-            {
-                if (!listeners.TryGetValue(mesh, out members)) listeners[mesh] = members = new List<BinaryWriter>();
-                if (hello[0] == 'L') members.Add(writer);
-            }
+            List<BinaryWriter> members = null;
             try
             {
+                string hello = Encoding.UTF8.GetString(ReadFrame(reader));
+                string mesh = hello.Substring(1);
+                lock (listeners)
+                {
+                    if (!listeners.TryGetValue(mesh, out members)) listeners[mesh] = members = new List<BinaryWriter>();
+                    if (hello[0] == 'L') members.Add(writer);
+                }
                 while (true)
                 {
                     byte[] frame = ReadFrame(reader);
@@ -77,7 +77,7 @@ namespace MeshRelay
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
-            lock (listeners) members.Remove(writer);
+            if (members != null) lock (listeners) members.Remove(writer);
             stream.Close();
         }
     }
