@@ -195,17 +195,28 @@ public class MeetingTests
         });
     }
 
+    /// <summary>
+    /// alice and bob join network; alice starts broadcasting device 0 (camera) or 1 (microphone).
+    /// </summary>
+    static Form Broadcast(string network, int device)
+    {
+        Environment.SetEnvironmentVariable("CAMERA_IMAGES", Path.GetFullPath("data/camera"));
+        Environment.SetEnvironmentVariable("MICROPHONE_WAV", Path.GetFullPath("data/sound.wav"));
+        Meeting alice = Join("alice", network, "pwd");
+        Join("bob", network, "pwd");
+        Menu(alice, "broadcastToolStripMenuItem");
+        Form broadcaster = Window(x => x is DirectshowBroadcaster);
+        Find<ComboBox>(broadcaster, "comboBox1").SelectedIndex = device;
+        Find<Button>(broadcaster, "button1").PerformClick();
+        return broadcaster;
+    }
+
     [Fact]
     public void VideoReachesTheOtherMemberUntilFinished()
     {
         OnUiThread(() =>
         {
-            Environment.SetEnvironmentVariable("CAMERA_IMAGES", Path.GetFullPath("data/camera"));
-            Meeting alice = Join("alice", "video", "pwd");
-            Meeting bob = Join("bob", "video", "pwd");
-            Menu(alice, "broadcastToolStripMenuItem");
-            Form broadcaster = Window(x => x is DirectshowBroadcaster);
-            Find<Button>(broadcaster, "button1").PerformClick();
+            Form broadcaster = Broadcast("video", 0);
             BroadcastReciever video = (BroadcastReciever)Window(x => x.Text.StartsWith("Video: alice["));
             Assert.True(WaitFor(() => video.pictureBox1.Image != null));
             Find<Button>(broadcaster, "button2").PerformClick();
@@ -218,13 +229,7 @@ public class MeetingTests
     {
         OnUiThread(() =>
         {
-            Environment.SetEnvironmentVariable("MICROPHONE_WAV", Path.GetFullPath("data/sound.wav"));
-            Meeting alice = Join("alice", "audio", "pwd");
-            Meeting bob = Join("bob", "audio", "pwd");
-            Menu(alice, "broadcastToolStripMenuItem");
-            Form broadcaster = Window(x => x is DirectshowBroadcaster);
-            Find<ComboBox>(broadcaster, "comboBox1").SelectedIndex = 1;
-            Find<Button>(broadcaster, "button1").PerformClick();
+            Form broadcaster = Broadcast("audio", 1);
             BroadcastReciever audio = (BroadcastReciever)Window(x => x.Text.StartsWith("Audio: alice["));
             Assert.Equal(150, audio.Height);
             Assert.True(audio.button1.Visible);
