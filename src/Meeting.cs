@@ -760,7 +760,7 @@ namespace DirectshowBroadcasterNamespace
                         channel.SendText(userid, "I refused to accept the transferred file named " + System.IO.Path.GetFileName(filename));
                         return;
                     }
-                    FileStream fs = System.IO.File.OpenWrite(saveFileDialog1.FileName);
+                    FileStream fs = System.IO.File.Create(saveFileDialog1.FileName);
                     fileidfilestream.Remove(fileid);
                     fileidfilestream.Add(fileid, fs);
                     fileidfilename.Remove(fileid);

@@ -180,9 +180,11 @@ public class MeetingTests
             byte[] data = new byte[250000];
             new Random(1).NextBytes(data);
             File.WriteAllBytes(sent, data);
+            File.WriteAllBytes(saved, new byte[300000]); // a longer file, replaced after the overwrite prompt
 
             Answer("Select the file to send", sent);
             Answer("Where do you want to save the file sent by alice", saved, 1000);
+            When(x => x.GetType().Name == "MessageBoxForm", f => f.DialogResult = DialogResult.OK);
             Menu(alice, "sendFileToolStripMenuItem");
             Form finished = Window(x => x.GetType().Name == "MessageBoxForm");
             finished.Invoke((Action)finished.Close);
