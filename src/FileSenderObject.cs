@@ -1,18 +1,18 @@
 namespace DirectshowBroadcasterNamespace
 {
     /// <summary>
-    /// One chunk of a transferred file. filename holds the file id.
+    /// One chunk of a transferred file.
     /// </summary>
     public class FileSenderObject
     {
         public string userid;
-        public string filename;
+        public string fileid;
         public byte[] data;
 
         public FileSenderObject(string userid, string fileid, byte[] data)
         {
             this.userid = userid;
-            this.filename = fileid;
+            this.fileid = fileid;
             this.data = data;
         }
     }

@@ -685,14 +685,14 @@ namespace DirectshowBroadcasterNamespace
         {
             FileSenderObject fso = (FileSenderObject)o;
             String sender = fso.userid;
-            String filename = fso.filename;
+            String fileid = fso.fileid;
             byte[] data = fso.data;
 
             lock (filereceiverlock)
             {
                 if (!sender.Equals(userid))
                 {
-                    FileStream fs = (FileStream)fileidfilestream[filename];
+                    FileStream fs = (FileStream)fileidfilestream[fileid];
                     if (fs == null) return;
                     data = SevenZip.Compression.LZMA.SevenZipHelper.Decompress(data);
                     fs.Write(data, 0, data.Length);
@@ -710,20 +710,20 @@ namespace DirectshowBroadcasterNamespace
         {
             FileSenderObject fso = (FileSenderObject)o;
             String sender = fso.userid;
-            String filename = fso.filename;
+            String fileid = fso.fileid;
 
             lock (filereceiverlock)
             {
                 if (!sender.Equals(userid))
                 {
-                    FileStream fs = (FileStream)fileidfilestream[filename];
+                    FileStream fs = (FileStream)fileidfilestream[fileid];
                     if (fs == null) return;
                     fs.Close();
 
-                    String displayfilename = (String)fileidfilename[filename];
+                    String displayfilename = (String)fileidfilename[fileid];
 
-                    fileidfilestream.Remove(filename);
-                    fileidfilename.Remove(filename);
+                    fileidfilestream.Remove(fileid);
+                    fileidfilename.Remove(fileid);
 
                     Thread t = new Thread(ThreadedFinishedDownloadDisplay);
                     t.Start("File '" + displayfilename + "' has finished downloading");
