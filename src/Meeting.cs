@@ -444,7 +444,7 @@ namespace DirectshowBroadcasterNamespace
         {
             try
             {
-                Uri uri = new Uri((Meeting.meshAddress + networkid));
+                Uri uri = new Uri(Meeting.meshAddress + networkid);
                 NetPeerTcpBinding binding = new NetPeerTcpBinding();
                 binding.Resolver.Mode = System.ServiceModel.PeerResolvers.PeerResolverMode.Pnrp;
                 binding.Security.Transport.CredentialType = PeerTransportCredentialType.Password;
